@@ -1,0 +1,10 @@
+namespace TorsaZo
+{
+    public static class TorsaZoAPI
+    {
+        public static void OpenConfigPanel()
+        {
+            ConfigPanelOpener.Open();
+        }
+    }
+}
