@@ -49,7 +49,7 @@ namespace TorsaZo
             return GetNullableBoolMember(tag, name);
         }
 
-        private static bool? GetNullableBoolMember(object tag, string name)
+        internal static bool? GetNullableBoolMember(object tag, string name)
         {
             var type = tag.GetType();
             const BindingFlags Flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;

@@ -443,18 +443,9 @@ namespace TorsaZo
                 }
                 else
                 {
-                    PropertyInfo browsableProp = tag.GetType().GetProperty("Browsable", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                    if (browsableProp != null && browsableProp.PropertyType == typeof(bool?))
-                    {
-                        bool? v = (bool?)browsableProp.GetValue(tag, null);
-                        if (v.HasValue && v.Value == false) return false;
-                    }
-                    PropertyInfo advProp = tag.GetType().GetProperty("IsAdvanced", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                    if (advProp != null && advProp.PropertyType == typeof(bool?))
-                    {
-                        bool? v = (bool?)advProp.GetValue(tag, null);
-                        if (v.GetValueOrDefault() && !TorsaZoPlugin.ShowAdvancedSettings.Value) return false;
-                    }
+                    // Other plugins carry their own ConfigurationManagerAttributes copy: fields or properties.
+                    if (ConfigEntryAccess.GetNullableBoolMember(tag, "Browsable") == false) return false;
+                    if (ConfigEntryAccess.GetNullableBoolMember(tag, "IsAdvanced") == true && !TorsaZoPlugin.ShowAdvancedSettings.Value) return false;
                 }
             }
             return true;
