@@ -14,6 +14,7 @@ namespace Host
     internal static class Ui
     {
         private static readonly Regex Tags = new Regex("<[^>]*>");
+        private static readonly Regex Sprites = new Regex("<sprite name=\"?([^\">]*)\"?>");
 
         internal static void Show(string name)
         {
@@ -211,7 +212,9 @@ namespace Host
             return null;
         }
 
-        private static string Plain(string text) => Tags.Replace(text ?? string.Empty, string.Empty).Replace("\n", " / ").Trim();
+        // Rich text as a player reads it; controller glyphs show as [name].
+        private static string Plain(string text) =>
+            Tags.Replace(Sprites.Replace(text ?? string.Empty, "[$1]"), string.Empty).Replace("\n", " / ").Trim();
 
         private static void Print(GameObject go, int depth, StringBuilder output)
         {

@@ -45,6 +45,31 @@ namespace ModConfigs.Tests
             return output + error.Result;
         }
 
+        /// <summary>What the host printed for a command (its nth use), up to the next command.</summary>
+        internal static string After(string output, string command, int nth = 1)
+        {
+            int start = -1;
+            for (int i = 0; i < nth; i++)
+            {
+                start = output.IndexOf("> " + command + "\n", start + 1, StringComparison.Ordinal);
+                if (start < 0) return string.Empty;
+            }
+            start += command.Length + 3;
+            int end = output.IndexOf("\n> ", start - 1, StringComparison.Ordinal);
+            return end < 0 ? output.Substring(start) : output.Substring(start, end + 1 - start);
+        }
+
+        /// <summary>The value of "Key = value" in a .cfg text, or null.</summary>
+        internal static string Setting(string cfg, string key)
+        {
+            foreach (var line in cfg.Split('\n'))
+            {
+                int eq = line.IndexOf(" = ", StringComparison.Ordinal);
+                if (eq > 0 && line.Substring(0, eq) == key) return line.Substring(eq + 3).TrimEnd('\r');
+            }
+            return null;
+        }
+
         public void Dispose()
         {
             try { Directory.Delete(Root, true); }

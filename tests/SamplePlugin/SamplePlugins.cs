@@ -21,6 +21,15 @@ namespace SamplePlugins
         public int? Order;
     }
 
+    [BepInPlugin("A.Zeta", "Zeta Tools", "2.0.0")]
+    public class ZetaTools : BaseUnityPlugin
+    {
+        private void Awake()
+        {
+            Config.Bind("General", "Verbose", false, "Log more.");
+        }
+    }
+
     [BepInPlugin("Sample.Plugin", "Sample Plugin", "1.2.0")]
     public class SamplePlugin : BaseUnityPlugin
     {
@@ -78,15 +87,6 @@ namespace SamplePlugins
         private static void getValues()
         {
             Log.LogInfo("getValues: Level = " + Level.Value);
-        }
-    }
-
-    [BepInPlugin("A.Zeta", "Zeta Tools", "2.0.0")]
-    public class ZetaTools : BaseUnityPlugin
-    {
-        private void Awake()
-        {
-            Config.Bind("General", "Verbose", false, "Log more.");
         }
     }
 
