@@ -208,10 +208,11 @@ namespace ModConfigs.Tests
         {
             using var game = new GameFolder();
             string output = game.Play(With(OpenSamplePlugin, "type Count_Row/SliderValue 7", "click Color_Row/Caption", "key Escape",
-                "show ModPickerList", "show panel/Title", "pad JoyButtonB", "show Title", "click \"Mod Configs\"", "type Count_Row/SliderValue 3", "click OK"));
+                "show ModPickerList", "rclick PresetSlot_1", "key Escape", "show ModConfigsPresetEdit", "show panel/Title", "pad JoyButtonB", "show Title", "click \"Mod Configs\"", "type Count_Row/SliderValue 3", "click OK"));
             Assert.Contains("Nothing active", After(output, "show ModPickerList"));
+            Assert.Contains("Nothing active", After(output, "show ModConfigsPresetEdit"));
             Assert.Equal("Text Title \"Mod Configs\"\n", After(output, "show panel/Title"));
-            Assert.DoesNotContain("Cancel restored", After(output, "key Escape"));
+            Assert.DoesNotContain("Cancel restored", After(output, "key Escape") + After(output, "key Escape", 2));
             Assert.Contains("Cancel restored 1 setting(s).", After(output, "pad JoyButtonB"));
             Assert.Contains("Nothing active", After(output, "show Title"));
             Assert.Equal("3", Setting(game.Read("Sample.Plugin.cfg"), "Count"));
@@ -222,27 +223,30 @@ namespace ModConfigs.Tests
         {
             using var game = new GameFolder(samplePlugins: false);
             string output = game.Play("play", "click \"Mod Configs\"", "hover PresetSave", "show ModConfigsHint", "hover Title", "show ModConfigsHint/Text",
-                "hover Cancel", "show ModConfigsHint/Text");
+                "hover Cancel", "show ModConfigsHint/Text", "click PresetInfo", "hover Title", "show ModConfigsHint/Text");
             Assert.Equal("Text Text \"Pick a preset slot (1-5) first, then press Save.\"\n", After(output, "show ModConfigsHint"));
             Assert.Contains("Nothing active", After(output, "show ModConfigsHint/Text"));
             Assert.Equal("Text Text \"Close and undo every setting change made since opening Mod Configs. Saved presets are kept.\"\n",
                 After(output, "show ModConfigsHint/Text", 2));
+            Assert.StartsWith("Text Text \"Presets / There are two kinds of presets.", After(output, "show ModConfigsHint/Text", 3));
         }
 
         [Fact]
         public void Gamepad_moves_through_the_panel_steps_sliders_and_opens_the_value_box()
         {
             using var game = new GameFolder();
-            string output = game.Play("play", "pad Down", "pad Down", "pad JoyButtonA", "show Caption", "pad JoyTabRight", "pad Down", "show PresetSlot_3",
+            string output = game.Play("play", "pad Down", "pad Down", "pad JoyButtonA", "show Caption", "pad JoyTabRight", "pad Down", "show PresetSlot_3", "show ModConfigsHint",
                 "pad Down", "pad Down", "pad Down", "pad Down", "pad Down", "pad Down", "pad Down", "show Count_Row", "pad Right", "pad Right",
-                "pad JoyButtonA", "show Count_Setting", "pad JoyButtonB", "show Count_Row/Slider", "show ScrollView");
+                "pad JoyButtonA", "show Count_Setting", "pad JoyButtonB", "show Count_Row/Slider", "show ScrollView", "pad JoyTabRight", "show Caption");
             Assert.Equal("Button Caption \"Mod Configs 1.1.1\" selected\n", After(output, "show Caption"));
             Assert.Equal("Button PresetSlot_3 \"3 [Y]\" selected\n", After(output, "show PresetSlot_3"));
+            Assert.StartsWith("Text Text \"Preset 3 / Empty.", After(output, "show ModConfigsHint"));
             Assert.Contains("Slider Slider 5 [0..10] selected", After(output, "show Count_Row"));
             Assert.Contains("Slider Slider 7 [0..10]\nInput SliderValue \"7\" editing selected", After(output, "show Count_Setting"));
             Assert.Equal("Slider Slider 7 [0..10] selected\n", After(output, "show Count_Row/Slider"));
             Assert.DoesNotContain("position 1.00", After(output, "show ScrollView").Split('\n')[0]);
             Assert.Equal("7", Setting(game.Read("Sample.Plugin.cfg"), "Count"));
+            Assert.Equal("Button Caption \"Zeta Tools 2.0.0\" selected\n", After(output, "show Caption", 2));
         }
 
         [Fact]
