@@ -57,7 +57,6 @@ namespace UnityEngine
         }
 
         internal static void Changed() => Version++;
-        internal static void RootsChanged() => Version++;
 
         /// <summary>Runs one frame.</summary>
         public static void Frame()

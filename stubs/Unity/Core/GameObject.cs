@@ -20,7 +20,7 @@ namespace UnityEngine
             isAsset = Engine.BuildingPrefab;
             bool rect = Array.IndexOf(components, typeof(RectTransform)) >= 0;
             Attach(rect ? new RectTransform() : new Transform());
-            Engine.RootsChanged();
+            Engine.Changed();
             foreach (var type in components)
             {
                 if (type != typeof(RectTransform) && type != typeof(Transform)) AddComponent(type);

@@ -66,7 +66,7 @@ namespace UnityEngine
             }
             clone.name = source.name + "(Clone)";
             if (parent != null) clone.transform.SetParentNoActivation(parent, instantiateInWorldSpace);
-            Engine.RootsChanged();
+            Engine.Changed();
             Engine.UpdateActivation(clone);
             return (T)map[original];
         }

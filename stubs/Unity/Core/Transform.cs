@@ -47,7 +47,6 @@ namespace UnityEngine
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             SetParentNoActivation(parent, worldPositionStays);
-            Engine.RootsChanged();
             Engine.UpdateActivation(gameObject);
         }
 
