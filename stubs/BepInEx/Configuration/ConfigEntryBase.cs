@@ -38,17 +38,8 @@ namespace BepInEx.Configuration
         // A value that does not parse is logged and ignored; the setting keeps its value.
         public void SetSerializedValue(string value)
         {
-            object parsed;
-            try
-            {
-                parsed = ValueConverter.FromText(value, SettingType);
-            }
-            catch (Exception e)
-            {
-                InternalLog.Source.LogWarning(
-                    $"Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}");
+            if (!TryParse(value, out object parsed))
                 return;
-            }
             try
             {
                 BoxedValue = parsed;
@@ -60,18 +51,25 @@ namespace BepInEx.Configuration
         }
 
         // Sets the value read from the file without raising SettingChanged or saving (a new entry takes its
-        // orphaned value). Returns false when the text does not parse.
-        internal bool LoadSerializedValue(string value)
+        // orphaned value).
+        internal void LoadSerializedValue(string value)
+        {
+            if (TryParse(value, out object parsed))
+                SetValueQuietly(parsed);
+        }
+
+        private bool TryParse(string value, out object parsed)
         {
             try
             {
-                SetValueQuietly(ValueConverter.FromText(value, SettingType));
+                parsed = ValueConverter.FromText(value, SettingType);
                 return true;
             }
             catch (Exception e)
             {
                 InternalLog.Source.LogWarning(
                     $"Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}");
+                parsed = null;
                 return false;
             }
         }
