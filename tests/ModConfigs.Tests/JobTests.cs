@@ -1,4 +1,7 @@
-// One test per job of ../shared/jobs.md, each played through the host as a player would.
+// One test per job of ../shared/jobs.md, each played through the host as a player would (and, for the pool, in this process).
+using BepInEx;
+using BepInEx.Bootstrap;
+using TorsaZo;
 using Xunit;
 using static ModConfigs.Tests.GameFolder;
 
@@ -64,6 +67,19 @@ namespace ModConfigs.Tests
             Assert.DoesNotContain("LastSelectedModGuid", window);
             Assert.Contains("Nothing active", After(output, "show Title"));
             Assert.Contains("Reopened pooled BrareLia's Configs panel.", output);
+
+            // In this process: a pooled window is destroyed when the pool is discarded.
+            using var inProcess = new GameFolder(samplePlugins: false);
+            Paths.SetGameRoot(inProcess.Root);
+            Chainloader.Start(Paths.PluginPath, typeof(TorsaZoPlugin).Assembly);
+            Game.EnterGame();
+            UnityEngine.Engine.Frame();
+            ConfigPanelOpener.Open();
+            var pooled = Settings.instance;
+            Assert.True(ConfigPanelOpener.SoftClose(pooled));
+            ConfigPanelOpener.DiscardPool();
+            UnityEngine.Engine.Frame();
+            Assert.True(pooled == null);
         }
 
         [Fact]

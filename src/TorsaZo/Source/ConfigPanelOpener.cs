@@ -159,16 +159,18 @@ internal static class ConfigPanelOpener
     /// <summary>Destroy the pooled instance.</summary>
     internal static void DiscardPool()
     {
-        if (_pooledGo != null)
+        var pooledSettings = _pooledSettings;
+        var pooledGo = _pooledGo;
+        if (pooledGo != null)
         {
             try
             {
-                if (_pooledSettings != null)
+                if (pooledSettings != null)
                 {
-                    ForgetInstance(_pooledSettings);
-                    ModConfigPanel.ForgetInitialized(_pooledSettings);
+                    ForgetInstance(pooledSettings);
+                    ModConfigPanel.ForgetInitialized(pooledSettings);
                 }
-                UnityEngine.Object.Destroy(_pooledGo);
+                UnityEngine.Object.Destroy(pooledGo);
             }
             catch (Exception ex)
             {
