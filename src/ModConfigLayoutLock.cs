@@ -1,6 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
-using GUIFrameworkAPI;
+using GUIFramework;
 using GUIUtils;
 using HarmonyLib;
 using TMPro;

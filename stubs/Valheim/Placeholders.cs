@@ -1,10 +1,5 @@
 // Stand-in for Valheim (assembly_valheim, assembly_guiutils): namespaces the mod imports but uses nothing from.
 // Each holds one internal placeholder so that its `using` directive resolves.
-namespace GUIFrameworkAPI
-{
-    internal static class Placeholder { }
-}
-
 namespace GUIUtils
 {
     internal static class Placeholder { }
