@@ -23,10 +23,10 @@ namespace TorsaZo
                     if (cma.IsAdminOnly.HasValue) adminOnly = cma.IsAdminOnly;
                     continue;
                 }
-                var ro = GetNullableBoolProperty(tag, "ReadOnly");
-                if (ro.HasValue) readOnly = ro;
-                var a = GetNullableBoolProperty(tag, "IsAdminOnly");
-                if (a.HasValue) adminOnly = a;
+                var tagReadOnly = GetNullableBoolProperty(tag, "ReadOnly");
+                if (tagReadOnly.HasValue) readOnly = tagReadOnly;
+                var tagAdminOnly = GetNullableBoolProperty(tag, "IsAdminOnly");
+                if (tagAdminOnly.HasValue) adminOnly = tagAdminOnly;
             }
             return readOnly ?? adminOnly ?? false;
         }

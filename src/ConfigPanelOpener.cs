@@ -24,7 +24,7 @@ internal static class ConfigPanelOpener
     private static GameObject _pooledGo;
 
     // Tracked by instance ID alone.
-    private static readonly HashSet<int> PendingInstanceIds = new();
+    private static readonly HashSet<int> OurInstanceIds = new();
 
     private static readonly FieldInfo SettingsInstanceField =
         typeof(Settings).GetField("m_instance", BindingFlags.NonPublic | BindingFlags.Static);
@@ -34,20 +34,20 @@ internal static class ConfigPanelOpener
     internal static void MarkInstance(Settings settings)
     {
         if (settings == null) return;
-        PendingInstanceIds.Add(settings.GetInstanceID());
+        OurInstanceIds.Add(settings.GetInstanceID());
     }
 
     internal static bool IsOurInstance(Settings settings)
     {
         if (settings == null) return false;
-        return PendingInstanceIds.Contains(settings.GetInstanceID());
+        return OurInstanceIds.Contains(settings.GetInstanceID());
     }
 
     /// <summary>Stop tracking <paramref name="settings"/> (root destroyed elsewhere).</summary>
     internal static void ForgetInstance(Settings settings)
     {
         if (settings == null) return;
-        PendingInstanceIds.Remove(settings.GetInstanceID());
+        OurInstanceIds.Remove(settings.GetInstanceID());
         if (_pooledSettings != null && ReferenceEquals(_pooledSettings, settings))
         {
             _pooledSettings = null;

@@ -225,9 +225,9 @@ namespace TorsaZo
                     if (line.Length == 0) continue;
                     if (line.StartsWith("active=", StringComparison.OrdinalIgnoreCase))
                     {
-                        int a;
-                        int.TryParse(line.Substring("active=".Length), out a);
-                        _active = PresetStore.IsValidSlot(a) ? a : 0;
+                        int activeSlot;
+                        int.TryParse(line.Substring("active=".Length), out activeSlot);
+                        _active = PresetStore.IsValidSlot(activeSlot) ? activeSlot : 0;
                     }
                     else if (PresetStore.TryParseMetaLine(line, Names, Descs))
                     {

@@ -83,7 +83,7 @@ namespace TorsaZo
             Transform t = go.transform;
             while (t != null)
             {
-                if (t.name == "TorsaZo")
+                if (t.name == TorsaZoPlugin.MenuButtonName)
                     return true;
                 t = t.parent;
             }

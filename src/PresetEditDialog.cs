@@ -111,8 +111,8 @@ namespace TorsaZo
                 titleLe.preferredWidth = DialogWidth;
             }
 
-            GuiInputField nameInput = CreateField(box.transform, "Name", name, 20);
-            GuiInputField descInput = CreateField(box.transform, "Description", description, 120);
+            GuiInputField nameInput = CreateField(box.transform, "Name", name, PresetStore.NameMaxLength);
+            GuiInputField descInput = CreateField(box.transform, "Description", description, PresetStore.DescriptionMaxLength);
 
             Transform row = NativeWidgetFactory.CreateRow(box.transform, "PresetEditButtons");
             Button cancel = CreateButton(row, "Cancel");

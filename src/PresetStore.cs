@@ -271,9 +271,9 @@ namespace TorsaZo
                     if (line.Length == 0) continue;
                     if (line.StartsWith("active=", StringComparison.OrdinalIgnoreCase))
                     {
-                        int a;
-                        int.TryParse(line.Substring("active=".Length), out a);
-                        presets.Active = IsValidSlot(a) ? a : 0;
+                        int activeSlot;
+                        int.TryParse(line.Substring("active=".Length), out activeSlot);
+                        presets.Active = IsValidSlot(activeSlot) ? activeSlot : 0;
                     }
                     else if (TryParseMetaLine(line, presets.Names, presets.Descs))
                     {
@@ -348,14 +348,14 @@ namespace TorsaZo
             {
                 var c = value[i];
                 if (c != '\\' || i + 1 >= value.Length) { sb.Append(c); continue; }
-                var n = value[++i];
-                switch (n)
+                var escaped = value[++i];
+                switch (escaped)
                 {
                     case '\\': sb.Append('\\'); break;
                     case 't': sb.Append('\t'); break;
                     case 'r': sb.Append('\r'); break;
                     case 'n': sb.Append('\n'); break;
-                    default: sb.Append(n); break;
+                    default: sb.Append(escaped); break;
                 }
             }
             return sb.ToString();
