@@ -402,9 +402,9 @@ namespace TorsaZo
             return best;
         }
 
-        private static bool IsGamepadHint(Transform t, Transform stopAt)
+        private static bool IsGamepadHint(Transform t, Transform buttonRoot)
         {
-            foreach (var pad in stopAt.GetComponentsInChildren<UIGamePad>(true))
+            foreach (var pad in buttonRoot.GetComponentsInChildren<UIGamePad>(true))
             {
                 var hint = pad != null ? pad.m_hint : null;
                 if (hint != null && (t == hint.transform || t.IsChildOf(hint.transform)))
@@ -1146,9 +1146,9 @@ namespace TorsaZo
             var parts = PartsFor(settings);
             if (parts.Title != null)
             {
-                if (parts.Title.text != "Mod Configs")
+                if (parts.Title.text != TorsaZoPlugin.PanelTitle)
                 {
-                    parts.Title.text = "Mod Configs";
+                    parts.Title.text = TorsaZoPlugin.PanelTitle;
                 }
                 return parts.Title;
             }
@@ -1169,7 +1169,7 @@ namespace TorsaZo
                 var text = candidate.GetComponentInChildren<TMP_Text>(true);
                 if (text != null)
                 {
-                    text.text = "Mod Configs";
+                    text.text = TorsaZoPlugin.PanelTitle;
                     return text;
                 }
             }
@@ -1183,7 +1183,7 @@ namespace TorsaZo
                     continue;
                 }
 
-                if (t == "Mod Configs")
+                if (t == TorsaZoPlugin.PanelTitle)
                 {
                     return texts[i];
                 }
@@ -1196,7 +1196,7 @@ namespace TorsaZo
                         || (texts[i].transform.parent != null && texts[i].transform.parent.name.IndexOf("title", StringComparison.OrdinalIgnoreCase) >= 0)
                         || (texts[i].transform.parent != null && texts[i].transform.parent.name.IndexOf("header", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
-                        texts[i].text = "Mod Configs";
+                        texts[i].text = TorsaZoPlugin.PanelTitle;
                         return texts[i];
                     }
                 }
@@ -1218,7 +1218,7 @@ namespace TorsaZo
             }
             if (largest != null && largestSize >= 22f)
             {
-                largest.text = "Mod Configs";
+                largest.text = TorsaZoPlugin.PanelTitle;
                 return largest;
             }
 

@@ -162,9 +162,9 @@ namespace TorsaZo
                 picker._captionText.alignment = TextAlignmentOptions.Left;
                 picker._captionText.raycastTarget = false;
                 picker._captionText.overflowMode = TextOverflowModes.Ellipsis;
-                RectTransform itxt = picker._captionText.rectTransform;
-                itxt.offsetMin = new Vector2(10f, 2f);
-                itxt.offsetMax = new Vector2(-26f, -2f);
+                RectTransform captionTextRect = picker._captionText.rectTransform;
+                captionTextRect.offsetMin = new Vector2(10f, 2f);
+                captionTextRect.offsetMax = new Vector2(-26f, -2f);
             }
 
             picker.AddDropdownCaret(caption.transform);
@@ -381,7 +381,7 @@ namespace TorsaZo
                     }
                 }
             }
-            GamepadSupport.Select(target != null ? target.GetComponent<Selectable>() : (Selectable)_searchField);
+            GamepadSupport.Select(target != null ? target.GetComponent<Selectable>() : _searchField);
         }
 
         private void CloseOtherPickers()
