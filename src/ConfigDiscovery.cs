@@ -14,7 +14,7 @@ namespace TorsaZo
         // Keys we store in the shared cfg but must never render in any view.
         private static readonly HashSet<string> HiddenConfigKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "LastSelectedModGuid",
+            TorsaZoPlugin.LastSelectedModGuidKey,
             "ShowMenuButton"
         };
 
@@ -110,7 +110,7 @@ namespace TorsaZo
 
                     BaseUnityPlugin plugin = info.Instance;
                     if (plugin == null) continue;
-                    if (TorsaZoPlugin.HideSelfFromList.Value && info.Metadata.GUID == "BrareLia.ModConfigs")
+                    if (TorsaZoPlugin.HideSelfFromList.Value && info.Metadata.GUID == TorsaZoPlugin.GUID)
                         continue;
 
                     List<ConfigFile> configFiles = CollectConfigFiles(plugin, builtInConfigs);
@@ -132,7 +132,7 @@ namespace TorsaZo
                             if (def == null) continue;
                             if (IsHiddenConfigKey(def.Key))
                             {
-                                if (!_loggedHiddenKeyFilter && info.Metadata.GUID == "BrareLia.ModConfigs")
+                                if (!_loggedHiddenKeyFilter && info.Metadata.GUID == TorsaZoPlugin.GUID)
                                 {
                                     _loggedHiddenKeyFilter = true;
                                     TorsaZoPlugin.Log.LogInfo("ConfigDiscovery: hiding internal key '" + def.Key + "' from UI (still stored in cfg).");

@@ -765,7 +765,7 @@ namespace TorsaZo
 
                 if (IsOwnPluginGeneralSection(plugin, section))
                 {
-                    if (string.Equals(entry.Definition.Key, "LastSelectedModGuid", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(entry.Definition.Key, TorsaZoPlugin.LastSelectedModGuidKey, StringComparison.OrdinalIgnoreCase))
                         continue;
                 }
 
@@ -878,8 +878,8 @@ namespace TorsaZo
         {
             var build = _pageBuild;
             var sections = build.Plugin.Sections;
-            var prevHeaderIndex = Mathf.Max(0, _filterSections.Count - 1);
-            var prevHeaderRow = _filterSections.Count > 0 ? _filterSections[prevHeaderIndex].Rows.Count : 0;
+            var sectionStart = Mathf.Max(0, _filterSections.Count - 1);
+            var rowStart = _filterSections.Count > 0 ? _filterSections[sectionStart].Rows.Count : 0;
 
             _buildClock.Restart();
             var didWork = false;
@@ -911,7 +911,7 @@ namespace TorsaZo
 
             if (build.SectionIndex < sections.Count)
             {
-                FilterNewRows(prevHeaderIndex, prevHeaderRow);
+                FilterNewRows(sectionStart, rowStart);
 
                 if (_loadingRow != null)
                     _loadingRow.transform.SetAsLastSibling();
@@ -1090,7 +1090,7 @@ namespace TorsaZo
         private static bool IsOwnPluginGeneralSection(DiscoveredPlugin plugin, DiscoveredSection section)
         {
             return plugin != null
-                && string.Equals(plugin.Guid, "BrareLia.ModConfigs", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(plugin.Guid, TorsaZoPlugin.GUID, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(section.Name, "General", StringComparison.OrdinalIgnoreCase);
         }
 
@@ -1137,7 +1137,7 @@ namespace TorsaZo
             if (!ConfigDiscovery.ShouldRenderEntry(entry))
                 return;
 
-            if (string.Equals(entry.Definition.Key, "LastSelectedModGuid", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(entry.Definition.Key, TorsaZoPlugin.LastSelectedModGuidKey, StringComparison.OrdinalIgnoreCase))
             {
                 TorsaZoPlugin.Log.LogWarning("LastSelectedModGuid reached widget creation; skipping raw GUID field.");
                 return;
@@ -1306,7 +1306,7 @@ namespace TorsaZo
 
         private void CreateEditableTextEntry(ConfigEntryBase entry, string label, Transform parent, bool readOnly)
         {
-            if (string.Equals(entry?.Definition?.Key, "LastSelectedModGuid", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(entry?.Definition?.Key, TorsaZoPlugin.LastSelectedModGuidKey, StringComparison.OrdinalIgnoreCase))
                 return;
 
             var serialized = entry.GetSerializedValue()
@@ -1690,8 +1690,7 @@ namespace TorsaZo
                 return false;
 
             var values = Enum.GetValues(type);
-            var boxed = entry.BoxedValue;
-            value = Equals(boxed, values.GetValue(onIndex));
+            value = Equals(entry.BoxedValue, values.GetValue(onIndex));
             setter = v => entry.BoxedValue = values.GetValue(v ? onIndex : offIndex);
             return true;
         }
