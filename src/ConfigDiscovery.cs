@@ -84,12 +84,12 @@ namespace TorsaZo
                 return results;
             }
 
-            foreach (KeyValuePair<string, PluginInfo> kv0 in infos)
+            foreach (KeyValuePair<string, PluginInfo> kv in infos)
             {
                 try
                 {
-                    ConfigFile cfg0 = kv0.Value?.Instance?.Config;
-                    if (cfg0 != null) builtInConfigs.Add(cfg0);
+                    ConfigFile pluginConfig = kv.Value?.Instance?.Config;
+                    if (pluginConfig != null) builtInConfigs.Add(pluginConfig);
                 }
                 catch
                 {
@@ -218,11 +218,11 @@ namespace TorsaZo
                     ConfigFile f = null;
                     try
                     {
-                        object value = fi.IsStatic ? null : plugin;
+                        object target = fi.IsStatic ? null : plugin;
                         if (typeof(ConfigFile).IsAssignableFrom(fi.FieldType))
-                            f = fi.GetValue(value) as ConfigFile;
+                            f = fi.GetValue(target) as ConfigFile;
                         else if (typeof(ConfigEntryBase).IsAssignableFrom(fi.FieldType))
-                            f = (fi.GetValue(value) as ConfigEntryBase)?.ConfigFile;
+                            f = (fi.GetValue(target) as ConfigEntryBase)?.ConfigFile;
                     }
                     catch
                     {

@@ -290,7 +290,6 @@ internal sealed class ControllerGlyph : MonoBehaviour
         layout.flexibleWidth = 0f;
         layout.minHeight = 30f;
 
-        var sourceText = fontSource != null ? fontSource : null;
         var imageText = go.AddComponent<TextMeshProUGUI>();
         imageText.richText = true;
         imageText.raycastTarget = false;
@@ -299,12 +298,12 @@ internal sealed class ControllerGlyph : MonoBehaviour
         imageText.enableAutoSizing = false;
         imageText.overflowMode = TextOverflowModes.Overflow;
         imageText.textWrappingMode = TextWrappingModes.NoWrap;
-        if (sourceText != null)
+        if (fontSource != null)
         {
-            imageText.font = sourceText.font;
-            imageText.fontSharedMaterial = sourceText.fontSharedMaterial;
-            if (sourceText.spriteAsset != null)
-                imageText.spriteAsset = sourceText.spriteAsset;
+            imageText.font = fontSource.font;
+            imageText.fontSharedMaterial = fontSource.fontSharedMaterial;
+            if (fontSource.spriteAsset != null)
+                imageText.spriteAsset = fontSource.spriteAsset;
         }
 
         var component = go.AddComponent<ControllerGlyph>();

@@ -82,7 +82,7 @@ namespace TorsaZo
                 SizeElement(header.gameObject, 26f);
             }
 
-            for (int slot = 1; slot <= 5; slot++)
+            for (int slot = 1; slot <= GlobalPresetStore.SlotCount; slot++)
             {
                 var button = CreateButton(go.transform, buttonTemplate, "Preset " + slot);
                 if (button == null)
@@ -198,7 +198,7 @@ namespace TorsaZo
             _nextRefresh = Time.unscaledTime + RefreshInterval;
             int active = GlobalPresetStore.GetActive();
             bool modified = active > 0 && GlobalPresetStore.IsModified(active);
-            for (int slot = 1; slot <= 5; slot++)
+            for (int slot = 1; slot <= GlobalPresetStore.SlotCount; slot++)
             {
                 var tabButton = _tabs[slot];
                 if (tabButton == null)
@@ -377,8 +377,8 @@ namespace TorsaZo
 
         // ---- Data -----------------------------------------------------------------------------------------------
 
-        private readonly Button[] _tabs = new Button[6];
-        private readonly TMP_Text[][] _tabTexts = new TMP_Text[6][];
+        private readonly Button[] _tabs = new Button[GlobalPresetStore.SlotCount + 1];
+        private readonly TMP_Text[][] _tabTexts = new TMP_Text[GlobalPresetStore.SlotCount + 1][];
         private readonly List<Selectable> _selectables = new List<Selectable>();
     }
 }

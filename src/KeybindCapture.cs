@@ -184,7 +184,7 @@ namespace TorsaZo
             {
                 if (Input.GetMouseButtonDown(i))
                 {
-                    CommitKey((KeyCode)(323 + i));
+                    CommitKey(KeyCode.Mouse0 + i);
                     return;
                 }
             }
@@ -242,7 +242,7 @@ namespace TorsaZo
             // Mouse2..Mouse6 arrive as MouseDown events.
             if (e.type == EventType.MouseDown && e.button is >= 2 and <= 6)
             {
-                CommitKey((KeyCode)(323 + e.button));
+                CommitKey(KeyCode.Mouse0 + e.button);
                 e.Use();
             }
         }

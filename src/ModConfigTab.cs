@@ -462,10 +462,10 @@ namespace TorsaZo
 
             NativeWidgetFactory.CreateHeaderColumns(
                 headerParent, "Presets",
-                out var presetColumn, out var portColumn);
+                out var presetColumn, out var actionColumn);
 
             _presetBar = PresetBar.Create(
-                presetColumn, portColumn, _buttonTemplate, _labelTemplate, RebuildSelectedModUi);
+                presetColumn, actionColumn, _buttonTemplate, _labelTemplate, RebuildSelectedModUi);
             if (_presetBar != null)
             {
                 _presetBar.Bind(SelectedPluginOrNull());
@@ -1771,10 +1771,10 @@ namespace TorsaZo
 
             if (_presetBar != null)
             {
-                var presetBar = new List<Selectable>();
-                AddNavigable(presetBar, _presetBar.Selectables);
-                if (presetBar.Count > 0)
-                    sections.Add(presetBar);
+                var presetSelectables = new List<Selectable>();
+                AddNavigable(presetSelectables, _presetBar.Selectables);
+                if (presetSelectables.Count > 0)
+                    sections.Add(presetSelectables);
             }
 
             if (IsNavigable(_settingsSearchField))

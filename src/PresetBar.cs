@@ -61,7 +61,7 @@ namespace TorsaZo
                 presetCaptionLayout.flexibleWidth = 0f;
             }
 
-            for (int slot = 1; slot <= 5; slot++)
+            for (int slot = 1; slot <= PresetStore.SlotCount; slot++)
             {
                 Button button = CreateFillButton(slotColumn, buttonTemplate, slot.ToString(), 40f);
                 if (button == null) continue;
@@ -146,7 +146,7 @@ namespace TorsaZo
             bool loaded = active > 0 && PresetStore.HasSlot(guid, active);
             bool modified = loaded && PresetStore.IsModified(_plugin, active);
 
-            for (int slot = 1; slot <= 5; slot++)
+            for (int slot = 1; slot <= PresetStore.SlotCount; slot++)
             {
                 Button button = _slotButtons[slot];
                 if (button == null) continue;
@@ -433,8 +433,8 @@ namespace TorsaZo
             return button;
         }
 
-        private readonly Button[] _slotButtons = new Button[6];
-        private readonly TMP_Text[][] _slotTexts = new TMP_Text[6][];
+        private readonly Button[] _slotButtons = new Button[PresetStore.SlotCount + 1];
+        private readonly TMP_Text[][] _slotTexts = new TMP_Text[PresetStore.SlotCount + 1][];
         private float _deleteConfirmUntil = -1f;
         private readonly List<Selectable> _selectables = new List<Selectable>();
     }
