@@ -787,7 +787,9 @@ namespace TorsaZo
 
             for (int i = _listContent.childCount - 1; i >= 0; i--)
             {
-                UnityEngine.Object.Destroy(_listContent.GetChild(i).gameObject);
+                GameObject row = _listContent.GetChild(i).gameObject;
+                row.SetActive(false);
+                UnityEngine.Object.Destroy(row);
             }
             _optionRows.Clear();
             _noMatchRow = null;
