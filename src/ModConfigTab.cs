@@ -1117,6 +1117,7 @@ namespace TorsaZo
                     {
                         _selectedModIndex = selected;
                         RefreshModDropdownOptions();
+                        OnModChanged(selected);
                     }
                 },
                 _inputFieldTemplate,
