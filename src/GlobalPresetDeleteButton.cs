@@ -26,6 +26,7 @@ namespace TorsaZo
         private TMP_Text _caption;
         private Color _captionColor;
         private float _confirmUntil = -1f;
+        private int _armedSlot;
 
         private bool Armed => _confirmUntil >= 0f;
 
@@ -85,7 +86,7 @@ namespace TorsaZo
             }
             int slot = GlobalPresetStore.GetActive();
             bool active = slot > 0 && GlobalPresetStore.HasSlot(slot);
-            if (!active)
+            if (!active || slot != _armedSlot)
             {
                 Disarm();
             }
@@ -106,6 +107,7 @@ namespace TorsaZo
             if (!Armed)
             {
                 _confirmUntil = Time.unscaledTime + ConfirmSeconds;
+                _armedSlot = slot;
                 SetCaption(ConfirmCaption, UiTheme.AccentOrange);
                 return;
             }
