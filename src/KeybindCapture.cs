@@ -82,6 +82,7 @@ namespace TorsaZo
                 _active = null;
             }
             SetNavigationSuppressed(false);
+            RefreshLabel();
         }
 
         private void BeginListen()
