@@ -760,7 +760,7 @@ namespace TorsaZo
                 clone.name = child.name;
                 StripInteractiveChrome(clone);
                 clone.SetActive(true);
-                clone.transform.SetAsFirstSibling();
+                clone.transform.SetSiblingIndex(copiedChildren);
                 copied++;
                 copiedChildren++;
             }
