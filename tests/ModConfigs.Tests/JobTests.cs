@@ -95,10 +95,12 @@ namespace ModConfigs.Tests
             Assert.Contains("Text Label \"Verbose\"", After(output, "show ScrollView"));
             Assert.Equal("A.Zeta", Setting(game.Read("BrareLia.ModConfigs.cfg"), "LastSelectedModGuid"));
 
-            output = game.Play("play", "click \"Mod Configs\"", "show Caption", "pad JoyTabLeft", "show ModAndReset_Row");
+            output = game.Play("play", "click \"Mod Configs\"", "show Caption", "pad JoyTabLeft", "show ModAndReset_Row",
+                "click Caption", "click \"Mod Configs 1.1.1\"", "click LastSelectedMod_Setting/Caption", "click \"Zeta Tools 2.0.0\"", "show ScrollView");
             Assert.StartsWith("Button Caption \"Zeta Tools 2.0.0\"", After(output, "show Caption"));
             Assert.Equal("Text ControllerGlyph_JoyTabLeft \"[LB]\"\nButton Caption \"Sample Plugin 1.2.0\""
                 + " selected\nText ControllerGlyph_JoyTabRight \"[RB]\"\nButton Step_Reset to Defaults \"Reset to Defaults\"\n", After(output, "show ModAndReset_Row"));
+            Assert.Contains("Text Label \"Verbose\"", After(output, "show ScrollView"));
         }
 
         [Fact]
@@ -108,7 +110,9 @@ namespace ModConfigs.Tests
             string output = game.Play(With(OpenSamplePlugin, "show ScrollView",
                 "type Count_Row/SliderValue 42", "type Count_Row/SliderValue abc", "show Count_Row", "slide Speed_Row/Slider 3.25",
                 "type Greeting_text_Row/TextField Hi there", "click Color_Row/Caption", "show ModPickerList", "click Blue",
-                "hover ScrollView", "wheel -2", "click Difficulty_Row/Caption", "click Hard", "type \"Search settings...\" enabled", "click Enabled_Row/Toggle", "type enabled lamp", "click Lamp_Row/Toggle"));
+                "hover ScrollView", "wheel -2", "click Difficulty_Row/Caption", "click Hard",
+                "click Biome_Row/Caption", "click Plains", "click Biome_Row/Caption", "show Scroll", "click ModPickerBlocker",
+                "type \"Search settings...\" enabled", "click Enabled_Row/Toggle", "type enabled lamp", "click Lamp_Row/Toggle"));
             string page = After(output, "show ScrollView");
             Assert.Contains("Text Label \"Lamp\"\n  Toggle Toggle on\n", page);
             Assert.Contains("Text Label \"ServerName\"\n  Input TextField \"Main\" disabled\n", page);
@@ -118,6 +122,7 @@ namespace ModConfigs.Tests
             Assert.DoesNotContain("\"Notice\"", page);
             Assert.Equal("Text Label \"Count\"\nSlider Slider 10 [0..10]\nInput SliderValue \"10\" selected\n", After(output, "show Count_Row"));
             Assert.DoesNotContain("Search...", After(output, "show ModPickerList"));
+            Assert.StartsWith("Scroll Scroll position 0.43\n", After(output, "show Scroll"));
             string cfg = game.Read("Sample.Plugin.cfg");
             Assert.Equal("10", Setting(cfg, "Count"));
             Assert.Equal("3.25", Setting(cfg, "Speed"));
@@ -134,14 +139,16 @@ namespace ModConfigs.Tests
             using var game = new GameFolder();
             string output = game.Play(With(OpenSamplePlugin, "click ToggleKey_Row/Step_Rebind", "show ToggleKey_Row/Value", "key K",
                 "show ToggleKey_Setting/Value", "wait 1.1", "show ToggleKey_Row", "click OpenModConfigs_Row/Step_Rebind", "key LeftControl+J",
-                "click ToggleKey_Row/Step_Rebind", "key Escape", "show panel/Title", "wait 1.1", "show OpenModConfigs_Row/Value"));
+                "click ToggleKey_Row/Step_Rebind", "key Escape", "show panel/Title", "wait 1.1", "show OpenModConfigs_Row/Value",
+                "click ToggleKey_Row/Step_Rebind", "key J", "click OK", "click \"Mod Configs\"", "show ToggleKey_Row/Value"));
             Assert.Equal("Text Value \"Press key or button… (Esc / B cancel)\"\n", After(output, "show ToggleKey_Row/Value"));
             Assert.Equal("Text Value \"Saved: K\"\n", After(output, "show ToggleKey_Setting/Value"));
             Assert.Contains("Text Value \"K\"", After(output, "show ToggleKey_Row"));
             Assert.Equal("Text Title \"Mod Configs\"\n", After(output, "show panel/Title"));
             Assert.Equal("Text Value \"LeftControl+J\"\n", After(output, "show OpenModConfigs_Row/Value"));
+            Assert.Equal("Text Value \"J\"\n", After(output, "show ToggleKey_Row/Value", 2));
             string cfg = game.Read("Sample.Plugin.cfg");
-            Assert.Equal("K", Setting(cfg, "ToggleKey"));
+            Assert.Equal("J", Setting(cfg, "ToggleKey"));
             Assert.Equal("J + LeftControl", Setting(cfg, "OpenModConfigs"));
         }
 
@@ -208,9 +215,12 @@ namespace ModConfigs.Tests
             game.Write("BrareLia.ModConfigs.cfg", "[General]\nKeepGlobalPresetLabel = true\n");
             string output = game.Play(With(OpenSamplePlugin, "click GlobalPreset_1", "click GlobalPresetSave", "type Count_Row/SliderValue 2",
                 "wait 0.5", "show GlobalPreset_1", "rclick GlobalPreset_1", "type NameField_Row/TextField Night", "click ModConfigsPresetEdit/Step_Save",
+                "click GlobalPreset_2", "click GlobalPresetSave", "click GlobalPreset_1", "click GlobalPresetDelete", "click GlobalPreset_2", "click GlobalPresetDelete",
+                "show GlobalPresetDelete", "click Confirm?",
                 "click GlobalPreset_2", "click GlobalPreset_1", "show Count_Row", "click GlobalPresetDelete", "click Confirm?", "show ModConfigsGlobalPresetTabs"));
             Assert.Contains("Saved 21 setting(s) from 3 mod(s) to global preset 1.", output);
             Assert.Equal("Button GlobalPreset_1 \"Preset 1 *\"\n", After(output, "show GlobalPreset_1"));
+            Assert.Equal("Button GlobalPresetDelete \"Confirm?\" selected\n", After(output, "show GlobalPresetDelete"));
             Assert.Contains("Slider Slider 5 [0..10]", After(output, "show Count_Row"));
             Assert.Contains("Deleted global preset 1.", output);
             Assert.Contains("Button GlobalPreset_1 \"Night\"", After(output, "show ModConfigsGlobalPresetTabs"));
